@@ -238,7 +238,7 @@ namespace LoanCalculationControl
                     dTotalAmount.ToString(),
                     Math.Round(dMonthInteresPay, 2).ToString(),
                     Math.Round(dPayMonthBalance, 2).ToString(),
-                    Math.Ceiling(dCurrMonthBalance).ToString()));
+                    Math.Ceiling(Math.Round(dCurrMonthBalance, 2)).ToString()));
 
                 if (i % 12 == 0)
                     stbRetVal.Append(String.Format(",['Year {0}, repayed {1}%']",
