@@ -122,15 +122,17 @@ namespace LoanCalculationControl.Tests
         }
 
         [Theory]
-        [InlineData("99", "12", "1")]
-        [InlineData("100000001", "12", "1")]
-        [InlineData("12000", "0.99", "1")]
-        [InlineData("12000", "25.01", "1")]
-        [InlineData("12000", "12", "0")]
-        [InlineData("12000", "12", "51")]
-        public void CallbackRejectsInputsOutsideTheBounds(string amount, string interest, string length)
+        [InlineData("99", "12", "1", "Input data exceeds allowed boundaries")]
+        [InlineData("100000001", "12", "1", "Input data exceeds allowed boundaries")]
+        [InlineData("12000", "0.99", "1", "Input data exceeds allowed boundaries")]
+        [InlineData("12000", "25.01", "1", "Input data exceeds allowed boundaries")]
+        [InlineData("12000", "12", "0", "Input data exceeds allowed boundaries")]
+        [InlineData("12000", "12", "51", "Input data exceeds allowed boundaries")]
+        [InlineData("", "12", "1", "Input string was not in a correct format.")]
+        [InlineData("12000", "twelve", "1", "Input string was not in a correct format.")]
+        public void CallbackAnswersAnErrorForInputsOutsideTheBoundsOrNotNumbers(string amount, string interest, string length, string message)
         {
-            Assert.Equal("eInput data exceeds allowed boundaries", Callback("DefaultLoan", amount, interest, length));
+            Assert.Equal("e" + message, Callback("DefaultLoan", amount, interest, length));
         }
 
         [Fact]
@@ -138,14 +140,6 @@ namespace LoanCalculationControl.Tests
         {
             Assert.StartsWith("0|[['Month',", Callback("DefaultLoan", "100", "1", "50"));
             Assert.StartsWith("0|[['Month',", Callback("DefaultLoan", "100000000", "25", "1"));
-        }
-
-        [Theory]
-        [InlineData("", "12", "1")]
-        [InlineData("12000", "twelve", "1")]
-        public void CallbackAnswersTheConversionErrorForAnEmptyOrNonNumericField(string amount, string interest, string length)
-        {
-            Assert.Equal("eInput string was not in a correct format.", Callback("DefaultLoan", amount, interest, length));
         }
 
         [Fact]
