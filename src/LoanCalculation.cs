@@ -116,11 +116,12 @@ namespace LoanCalculationControl
         public String GetCallbackResult()
         {
             // The three inputs are read straight from the posted form by name, using the UniqueID
-            // prefix that Render gives them, so both places must keep the same suffixes.
+            // prefix that Render gives them, so here, OnPreRender and Render must keep the same suffixes.
             NameValueCollection form = Page.Request.Form;
             string v = this.UniqueID;
 
-            // The raw values are kept in ViewState so Render can echo them back into the inputs.
+            // The raw values are kept in ViewState for the checks below; a callback does not save
+            // ViewState, so OnPreRender stores the posted values again on a postback for Render.
             this.ViewState["_txtLoanAmount"] = HttpUtility.HtmlDecode(form[v + "_amount"]);
             this.ViewState["_txtInterestRate"] = HttpUtility.HtmlDecode(form[v + "_interest"]);
             this.ViewState["_txtLoanYears"] = HttpUtility.HtmlDecode(form[v + "_length"]);
@@ -174,6 +175,15 @@ namespace LoanCalculationControl
         protected override void OnPreRender(EventArgs e)
         {
             base.OnPreRender(e);
+
+            // Keeps what was typed into the inputs, so Render echoes it back after a postback.
+            if (Page.IsPostBack)
+            {
+                NameValueCollection form = Page.Request.Form;
+                this.ViewState["_txtLoanAmount"] = form[this.UniqueID + "_amount"];
+                this.ViewState["_txtInterestRate"] = form[this.UniqueID + "_interest"];
+                this.ViewState["_txtLoanYears"] = form[this.UniqueID + "_length"];
+            }
 
             // The script and the stylesheet are embedded resources of this assembly, so their
             // names must match the resource names.

@@ -143,6 +143,24 @@ namespace LoanCalculationControl.Tests
         }
 
         [Fact]
+        public void PostbackAfterACalculationKeepsTheEnteredInputs()
+        {
+            Callback("DefaultLoan", "12000", "12", "1");
+            string viewState = Regex.Match(GetPage(), "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            var form = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                { "__VIEWSTATE", viewState },
+                { "DefaultLoan_amount", "12000" },
+                { "DefaultLoan_interest", "12" },
+                { "DefaultLoan_length", "1" },
+            });
+            string page = _site.Client.PostAsync("Default.aspx", form).Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("name = \"DefaultLoan_amount\" value=\"12000\"", page);
+            Assert.Contains("name = \"DefaultLoan_interest\" value=\"12\"", page);
+            Assert.Contains("name = \"DefaultLoan_length\" value=\"1\"", page);
+        }
+
+        [Fact]
         public void PageLinksTheEmbeddedScriptAndStylesheetOnce()
         {
             string page = GetPage();
