@@ -118,29 +118,28 @@ namespace LoanCalculationControl
             // The three inputs are read straight from the posted form by name, using the UniqueID
             // prefix that Render gives them, so here, OnPreRender and Render must keep the same suffixes.
             NameValueCollection form = Page.Request.Form;
-            string v = this.UniqueID;
 
             // The raw values are kept in ViewState for the checks below; a callback does not save
             // ViewState, so OnPreRender stores the posted values again on a postback for Render.
-            this.ViewState["_txtLoanAmount"] = HttpUtility.HtmlDecode(form[v + "_amount"]);
-            this.ViewState["_txtInterestRate"] = HttpUtility.HtmlDecode(form[v + "_interest"]);
-            this.ViewState["_txtLoanYears"] = HttpUtility.HtmlDecode(form[v + "_length"]);
+            this.ViewState["_txtLoanAmount"] = HttpUtility.HtmlDecode(form[this.UniqueID + "_amount"]);
+            this.ViewState["_txtInterestRate"] = HttpUtility.HtmlDecode(form[this.UniqueID + "_interest"]);
+            this.ViewState["_txtLoanYears"] = HttpUtility.HtmlDecode(form[this.UniqueID + "_length"]);
 
-            int lMonthCount = Convert.ToInt32(this.ViewState["_txtLoanYears"]) * 12;
+            int iMonthCount = Convert.ToInt32(this.ViewState["_txtLoanYears"]) * 12;
             double dInterestRate = Convert.ToDouble(this.ViewState["_txtInterestRate"]);
             double dLoanAmount = Convert.ToDouble(this.ViewState["_txtLoanAmount"]);
 
             // Limits: term of 1 to 50 years (12 to 600 months), rate of 1 to 25 percent, amount
             // from 100 to 100,000,000. A rate of at least 1 also keeps the monthly rate above zero
             // for the annuity formula.
-            if (lMonthCount < 12 || lMonthCount > 600
+            if (iMonthCount < 12 || iMonthCount > 600
                 || dInterestRate < 1 || dInterestRate > 25
                 || dLoanAmount < 100 || dLoanAmount > 100000000)
             {
-                throw (new System.Exception("Input data exceeds allowed boundaries"));
+                throw new Exception("Input data exceeds allowed boundaries");
             }
 
-            return this.buildScheduleForClient(lMonthCount, dInterestRate, dLoanAmount);
+            return this.buildScheduleForClient(iMonthCount, dInterestRate, dLoanAmount);
         }
 
         protected override void Render(HtmlTextWriter output)
