@@ -238,15 +238,15 @@ namespace LoanCalculationControl
             {
                 // Each month's interest is charged on the balance left after the previous month,
                 // and the rest of the fixed payment reduces the principal.
-                double dMonthInteresPay = dInterestRate / 1200 * dCurrMonthBalance;
-                double dPayMonthBalance = dMonthLoanPayment - dMonthInteresPay;
+                double dMonthInterestPay = dInterestRate / 1200 * dCurrMonthBalance;
+                double dMonthPrincipalPay = dMonthLoanPayment - dMonthInterestPay;
 
-                dCurrMonthBalance -= dPayMonthBalance;
+                dCurrMonthBalance -= dMonthPrincipalPay;
 
                 stbRetVal.Append(String.Format(",['{0}','{1}','{2}','{3}','{4}']", i.ToString(),
                     dTotalAmount.ToString(),
-                    Math.Round(dMonthInteresPay, 2).ToString(),
-                    Math.Round(dPayMonthBalance, 2).ToString(),
+                    Math.Round(dMonthInterestPay, 2).ToString(),
+                    Math.Round(dMonthPrincipalPay, 2).ToString(),
                     Math.Ceiling(Math.Round(dCurrMonthBalance, 2)).ToString()));
 
                 if (i % 12 == 0)
