@@ -12,10 +12,9 @@ namespace LoanCalculationControl
         /// Annuity factor ((1+r)^n - 1) / (r(1+r)^n). monthRate must not be zero, or the division
         /// gives NaN.
         /// </summary>
-        public static double CalculateDiscountRate(double monthRate, int monLengthInt)
+        public static double CalculateDiscountRate(double monthRate, int monthCount)
         {
-            double monLengthDouble = monLengthInt;
-            return (Math.Pow(1 + monthRate, monLengthDouble) - 1) / (monthRate * Math.Pow(1 + monthRate, monLengthDouble));
+            return (Math.Pow(1 + monthRate, monthCount) - 1) / (monthRate * Math.Pow(1 + monthRate, monthCount));
         }
     }
 }
